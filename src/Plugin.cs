@@ -317,10 +317,10 @@ namespace VelsaLix
                 if (!asset)
                     return null;
                 var missing = new StringBuilder();
-                // The final character is a combining acute accent. Any missing characters are only
-                // logged.
+                // The final character is a combining acute accent. Each character is added to the
+                // atlas as it is checked; any missing characters are only logged.
                 foreach (char c in "АБВГДЕЁЖЗИЙКЛМНОПРСТУФХЦЧШЩЪЫЬЭЮЯабвгдеёжзийклмнопрстуфхцчшщъыьэюя́")
-                    if (!asset.HasCharacter(c))
+                    if (!asset.HasCharacter(c, false, true))
                         missing.Append(c);
                 if (missing.Length != 0)
                     log.LogWarning("Missing Cyrillic font characters: " + missing);

@@ -16,6 +16,7 @@ namespace TMPro
     public class TMP_FontAsset : Object
     {
         private Font sourceFont;
+        private readonly HashSet<char> atlas = new HashSet<char>();
         public List<TMP_FontAsset> fallbackFontAssetTable;
         public AtlasPopulationMode atlasPopulationMode = AtlasPopulationMode.Dynamic;
 
@@ -27,7 +28,14 @@ namespace TMPro
             return new TMP_FontAsset { sourceFont = font, name = font.name };
         }
 
-        public bool HasCharacter(char character) => sourceFont.HasCharacter(character);
+        /// <summary>A new atlas is empty; a character is added only when asked to, to a dynamic atlas.</summary>
+        public bool HasCharacter(char character, bool searchFallbacks = false, bool tryAddCharacter = false)
+        {
+            if (!atlas.Contains(character) && tryAddCharacter && atlasPopulationMode == AtlasPopulationMode.Dynamic &&
+                sourceFont && sourceFont.HasCharacter(character))
+                atlas.Add(character);
+            return atlas.Contains(character);
+        }
     }
 
     public class TMP_Text : MonoBehaviour

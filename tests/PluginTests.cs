@@ -148,6 +148,7 @@ namespace VelsaLix.Tests
             TMP_FontAsset fallback = Assert.Single(font.fallbackFontAssetTable);
             Assert.Equal("VelsaLix Cyrillic", fallback.name);
             Assert.Equal(AtlasPopulationMode.Static, fallback.atlasPopulationMode);
+            Assert.True(fallback.HasCharacter('Я'));
             Assert.Equal(new[] { Game.FontPath }, Game.LoadedFaces);
         }
 
