@@ -143,10 +143,10 @@ namespace VelsaLix
             });
             // Card texts are added only after the whole table is read, so a clash is detected
             // across every card.
-            foreach (var titled in cards.Values)
+            foreach (var card in cards.Values)
             {
-                AddCardText(titled.Title, titled.RussianTitle);
-                AddCardText(titled.Description, titled.RussianDescription);
+                AddCardText(card.Title, card.RussianTitle);
+                AddCardText(card.Description, card.RussianDescription);
             }
 
             ReadTable(Path.Combine(directory, "ui.tsv"), 2, log, cells =>
